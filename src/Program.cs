@@ -437,11 +437,11 @@ namespace SyveRel {
 
   // ---- Güncelleme bildirimi (sormadan kurmaz) --------------------------------
   sealed class NotifyForm : Form {
-    static readonly Color Accent = Color.FromArgb(142, 198, 32);
-    static readonly Color AccentInk = Color.FromArgb(21, 32, 10);
-    static readonly Color Ink = Color.FromArgb(19, 22, 28);
-    static readonly Color Muted = Color.FromArgb(81, 85, 93);
-    static readonly Color Line = Color.FromArgb(224, 225, 228);
+    internal static readonly Color Accent = Color.FromArgb(142, 198, 32);
+    internal static readonly Color AccentInk = Color.FromArgb(21, 32, 10);
+    internal static readonly Color Ink = Color.FromArgb(19, 22, 28);
+    internal static readonly Color Muted = Color.FromArgb(81, 85, 93);
+    internal static readonly Color Line = Color.FromArgb(224, 225, 228);
     public bool Install { get; private set; }
 
     public NotifyForm(Manifest m, string installed) {
