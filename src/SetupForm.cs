@@ -17,6 +17,7 @@ namespace SyveRel {
     readonly ProgressBar bar;
     readonly Button action;
     Manifest manifest;
+    Task<Manifest> fetch;
 
     public SetupForm(string url, bool reinstall, bool open) {
       this.url = url; this.reinstall = reinstall; this.open = open;
@@ -49,7 +50,7 @@ namespace SyveRel {
 
     async Task Check() {
       try {
-        manifest = await Task.Run(() => Updates.FetchManifest(url));
+        manifest = await (fetch = Task.Run(() => Updates.FetchManifest(url)));
       } catch (Exception ex) {
         status.Text = ex.Message; // FetchManifest's messages are written for the user
         return;
@@ -174,6 +175,8 @@ namespace SyveRel {
         Rectangle area = Screen.FromControl(f).WorkingArea, b = f.Bounds;
         double dx = (b.Left + b.Width / 2.0) - (area.Left + area.Width / 2.0);
         double dy = (b.Top + b.Height / 2.0) - (area.Top + area.Height / 2.0);
+        // Showing starts the check; Mono aborts the process if it exits while a fetch is running.
+        try { f.fetch?.Wait(); } catch (AggregateException) { }
         return Math.Abs(dx) <= 1 && Math.Abs(dy) <= 1 ? 0 : 1;
       }
     }

@@ -9,21 +9,15 @@ namespace SyveRel.Tests {
   // ---- Komut satırından işler ----
   public class CommandTests {
     [Fact]
-    public void VerifyRefusesASignatureOfAnotherKey() {
-      string d = Temp(), file = Path.Combine(d, "a.bin"), sig = Path.Combine(d, "a.imza");
-      File.WriteAllText(file, "içerik");
-      File.WriteAllText(sig, Convert.ToBase64String(Sign(NewKey(), File.ReadAllBytes(file))));
-      Assert.Equal(1, Run("--verify", file, sig).Code);
-    }
-
-    [Fact]
-    public void VerifyKeyAcceptsTheSignedFileOnly() {
+    public void VerifyHoldsOnlyForTheSigningKeyAndFile() {
       var key = NewKey();
       string d = Temp(), file = Path.Combine(d, "a.bin"), sig = Path.Combine(d, "a.imza");
       string pub = Convert.ToBase64String(key.GeneratePublicKey().GetEncoded());
       File.WriteAllText(file, "içerik");
       File.WriteAllText(sig, Convert.ToBase64String(Sign(key, File.ReadAllBytes(file))) + "\n");
       Assert.Equal(0, Run("--verify-key", file, sig, pub).Code);
+      // The built-in key is the maker's, so a signature of this key is refused.
+      Assert.Equal(1, Run("--verify", file, sig).Code);
       File.AppendAllText(file, ".");
       Assert.Equal(1, Run("--verify-key", file, sig, pub).Code);
     }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -71,24 +72,28 @@ namespace SyveRel.Tests {
       }
     }
 
-    [Fact]
-    public void SetupUpdatesThroughTheVerifiedInstaller() {
-      byte[] installer = File.ReadAllBytes(Path.Combine(Dir, "Point-PDF-Kurulum.exe"));
-      var m = For(installer, "2.1.0");
-      string folder = Path.Combine(Temp(), "Point PDF");
-      Installed("2.0.0", folder + "/");
+    /// <summary>Runs the window's install action against a server of the installer; gives the last status.</summary>
+    static string Install(Manifest m, byte[] installer) {
       string[] downloads = Directory.GetDirectories(Path.GetTempPath(), "PointPDF-kurulum-*");
       using (var server = new Server(new Dictionary<string, byte[]> { [m.File] = installer }))
       using (var f = new SetupForm(server.Url, false, false)) {
         f.Offer(m);
         var install = f.Install();
         Pump(() => install.IsCompleted);
-        Assert.Contains("Kurulum tamamlandı.", Status(f));
+        Assert.Equal(downloads, Directory.GetDirectories(Path.GetTempPath(), "PointPDF-kurulum-*"));
+        return Status(f);
       }
+    }
+
+    [Fact]
+    public void SetupUpdatesThroughTheVerifiedInstaller() {
+      byte[] installer = File.ReadAllBytes(Path.Combine(Dir, "Point-PDF-Kurulum.exe"));
+      string folder = Path.Combine(Temp(), "Point PDF");
+      Installed("2.0.0", folder + "/");
+      Assert.Contains("Kurulum tamamlandı.", Install(For(installer, "2.1.0"), installer));
       Assert.Equal("2.1.0", Updates.InstalledVersion(out string location));
       Assert.Equal(folder, location);
       Assert.True(Directory.Exists(folder));
-      Assert.Equal(downloads, Directory.GetDirectories(Path.GetTempPath(), "PointPDF-kurulum-*"));
     }
 
     [Fact]
@@ -96,16 +101,26 @@ namespace SyveRel.Tests {
       byte[] installer = File.ReadAllBytes(Path.Combine(Dir, "Point-PDF-Kurulum.exe"));
       var m = For(installer, "2.1.0");
       m.Sha256 = new string('0', 64);
-      string[] downloads = Directory.GetDirectories(Path.GetTempPath(), "PointPDF-kurulum-*");
-      using (var server = new Server(new Dictionary<string, byte[]> { [m.File] = installer }))
-      using (var f = new SetupForm(server.Url, false, false)) {
-        f.Offer(m);
-        var install = f.Install();
-        Pump(() => install.IsCompleted);
-        Assert.Contains("İndirilen dosya doğrulanamadı.", Status(f));
-      }
+      Assert.Contains("İndirilen dosya doğrulanamadı.", Install(m, installer));
       Assert.Null(Updates.InstalledVersion(out _));
-      Assert.Equal(downloads, Directory.GetDirectories(Path.GetTempPath(), "PointPDF-kurulum-*"));
+    }
+
+    [Fact]
+    public void SetupAsksToCloseARunningProgramFirst() {
+      string app = Path.Combine(Temp(), "Point PDF");
+      File.Copy("/bin/sleep", app);
+      using (var running = Process.Start(app, "30"))
+      using (var server = new Server(new Dictionary<string, byte[]>()))
+      using (var f = new SetupForm(server.Url, false, false)) {
+        try {
+          f.Offer(For(new byte[1], "2.1.0"));
+          Assert.True(f.Install().IsCompleted);
+          Assert.Contains("Kurulumdan önce programı kapatın.", Status(f));
+          Assert.Empty(server.Asked);
+        } finally {
+          running.Kill();
+        }
+      }
     }
 
     [Fact]
