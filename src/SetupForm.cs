@@ -49,13 +49,14 @@ namespace SyveRel {
     }
 
     async Task Check() {
+      Manifest m;
       try {
-        manifest = await (fetch = Task.Run(() => Updates.FetchManifest(url)));
+        m = await (fetch = Task.Run(() => Updates.FetchManifest(url)));
       } catch (Exception ex) {
         status.Text = ex.Message; // FetchManifest's messages are written for the user
         return;
       }
-      Offer(manifest);
+      Offer(m);
     }
 
     /// <summary>Yeni sürümü, notlarını ve yapılabilecek işi gösterir.</summary>
