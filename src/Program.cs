@@ -491,7 +491,7 @@ namespace SyveRel {
       go.Click += (s, e) => { Install = true; Close(); };
       Controls.AddRange(new Control[] { foot, later, go });
       AcceptButton = go; CancelButton = later;
-      Paint += (s, e) => { e.Graphics.DrawRectangle(new Pen(Line), 0, 0, ClientSize.Width - 1, ClientSize.Height - 1); };
+      Paint += (s, e) => { using (var pen = new Pen(Line)) e.Graphics.DrawRectangle(pen, 0, 0, ClientSize.Width - 1, ClientSize.Height - 1); };
       Shown += (s, e) => { Activate(); go.Focus(); };
     }
   }

@@ -43,7 +43,7 @@ namespace SyveRel {
       action.FlatAppearance.BorderSize = 0;
       action.Click += async (s, e) => await Install();
       Controls.AddRange(new Control[] { strip, mark, heading, sub, cur, status, notes, bar, action });
-      Paint += (s, e) => { e.Graphics.DrawLine(new Pen(NotifyForm.Line), 20, 86, ClientSize.Width - 20, 86); };
+      Paint += (s, e) => { using (var pen = new Pen(NotifyForm.Line)) e.Graphics.DrawLine(pen, 20, 86, ClientSize.Width - 20, 86); };
       // Nothing is fetched before the window is shown, so the preview and --arguman-dene stay offline.
       Shown += async (s, e) => await Check();
     }
