@@ -386,7 +386,7 @@ namespace SyveRel {
           : "<GroupId>S-1-5-32-545</GroupId>";
       // Test mode registers under a separate name for the current user only. Remove deletes only
       // the normal name.
-      string task = test ? "Point PDF Guncelleme TEST" : "Point PDF Guncelleme";
+      string task = test ? Program.TaskName + " TEST" : Program.TaskName;
       string logon = test
           ? "<UserId>" + esc(Environment.UserDomainName + "\\" + Environment.UserName) + "</UserId>"
           : "";
@@ -417,7 +417,7 @@ namespace SyveRel {
       }
     }
 
-    public static int Remove() { return Run("schtasks.exe", "/Delete /F /TN \"Point PDF Guncelleme\""); }
+    public static int Remove() { return Run("schtasks.exe", "/Delete /F /TN \"" + Program.TaskName + "\""); }
 
     private static int Run(string exe, string args) {
       var p = Process.Start(new ProcessStartInfo(exe, args) {
