@@ -9,6 +9,7 @@ using System.Security.Cryptography;
 using System.Net;
 using System.Net.Http;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
@@ -225,7 +226,7 @@ namespace SyveRel {
       // at once.
       using (var gate = new Mutex(true, @"Local\PointPDF-Guncelleme-Denetimi", out bool first)) {
         if (!first) { return 0; }
-        if (!now) { System.Threading.Thread.Sleep(TimeSpan.FromSeconds(5)); }
+        if (!now) { Thread.Sleep(TimeSpan.FromSeconds(5)); }
         // This is checked before fetching and again after, because the fetch can take up to 30
         // seconds per request and the application may have been opened meanwhile.
         if (Updates.AppRunning()) { return 0; }
@@ -299,8 +300,8 @@ namespace SyveRel {
         // exactly, and the version must have three parts.
         if (!(o.TryGetValue("urun", out p) && (p as string == "Point PDF" || p as string == "Belvaro PDF")) ||
             ParseVersion(m.Version) == null ||
-            m.File == null || !System.Text.RegularExpressions.Regex.IsMatch(m.File, @"^(?:Point|Belvaro)-PDF-Kurulum-[\d.]+\.exe$") ||
-            m.Sha256 == null || !System.Text.RegularExpressions.Regex.IsMatch(m.Sha256, "^[0-9a-f]{64}$") ||
+            m.File == null || !Regex.IsMatch(m.File, @"^(?:Point|Belvaro)-PDF-Kurulum-[\d.]+\.exe$") ||
+            m.Sha256 == null || !Regex.IsMatch(m.Sha256, "^[0-9a-f]{64}$") ||
             m.Size <= 0 || m.Size > 400L * 1024 * 1024) {
           throw new Exception("Sürüm bilgisi geçersiz.");
         }
@@ -362,7 +363,7 @@ namespace SyveRel {
     public static int[] ParseVersion(string v) {
       // Each part has 1 to 4 digits, so int.Parse cannot overflow. Forms like "1.2" or "v1.2.3"
       // give null.
-      var m = System.Text.RegularExpressions.Regex.Match(v ?? "", @"^(\d{1,4})\.(\d{1,4})\.(\d{1,4})$");
+      var m = Regex.Match(v ?? "", @"^(\d{1,4})\.(\d{1,4})\.(\d{1,4})$");
       if (!m.Success) { return null; }
       return new[] { int.Parse(m.Groups[1].Value), int.Parse(m.Groups[2].Value), int.Parse(m.Groups[3].Value) };
     }
