@@ -290,9 +290,8 @@ namespace SyveRel {
           File = o.TryGetValue("dosya", out f) ? f as string : null,
           Sha256 = o.TryGetValue("sha256", out sh) ? sh as string : null,
           Size = o.TryGetValue("boyut", out s) ? Convert.ToInt64(s) : 0,
-          Date = o.TryGetValue("tarih", out d)
-              ? (d as string == null ? "" : string.Join(".", (d as string).Split('-').Reverse()))
-              : "",
+          Date = o.TryGetValue("tarih", out d) && d is string tarih
+              ? string.Join(".", tarih.Split('-').Reverse()) : "",
           Notes = o.TryGetValue("notlar", out n) && n is System.Collections.IEnumerable nots
               ? nots.OfType<string>().Take(6).ToArray() : new string[0],
         };
