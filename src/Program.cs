@@ -292,8 +292,8 @@ namespace SyveRel {
           Size = o.TryGetValue("boyut", out s) ? Convert.ToInt64(s) : 0,
           Date = o.TryGetValue("tarih", out d) && d is string tarih
               ? string.Join(".", tarih.Split('-').Reverse()) : "",
-          Notes = o.TryGetValue("notlar", out n) && n is System.Collections.IEnumerable nots
-              ? nots.OfType<string>().Take(6).ToArray() : new string[0],
+          Notes = o.TryGetValue("notlar", out n) && n is System.Collections.IEnumerable notlar
+              ? notlar.OfType<string>().Take(6).ToArray() : new string[0],
         };
         // Size must lie in 1 byte to 400 MiB. The file name and lower-case hex hash must match
         // exactly, and the version must have three parts.
@@ -320,10 +320,10 @@ namespace SyveRel {
         // taken from that same stream, so the checked bytes stay the bytes that are locked.
         fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
         using (var h = SHA256.Create()) {
-          string al = string.Concat(h.ComputeHash(fs).Select(x => x.ToString("x2")));
+          string karma = string.Concat(h.ComputeHash(fs).Select(x => x.ToString("x2")));
           // The expected hash is compared in lower case. A null expected value becomes empty and
           // never matches.
-          if (al == (sha256 ?? "").ToLowerInvariant()) { return fs; }
+          if (karma == (sha256 ?? "").ToLowerInvariant()) { return fs; }
         }
       } catch {
       }
